@@ -1,0 +1,6 @@
+using System.Runtime.CompilerServices;
+
+namespace BribeZa
+{
+    public enum LogType { Info, Warn, Err };
+}
