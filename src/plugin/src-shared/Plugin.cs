@@ -1,7 +1,5 @@
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using BribeZa.Resources;
-using BribeZa.Terminal;
 
 using System.Collections.Generic;
 using System.Linq;

@@ -128,6 +128,7 @@ namespace BribeZa
                             WaiterBindManager.SetBindFromLocal(null);
 
                             Settings.writeToFile(Settings.sGlobalSettings, Settings.SETTINGS_FILE);
+                            ctx.Response.Close();
                         }
                     }
                 }

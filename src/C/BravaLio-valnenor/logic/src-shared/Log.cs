@@ -1,11 +1,9 @@
 using System;
 using Resto.Front.Api;
-using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.UI;
 using System.Collections.Generic;
 using System.Data;
-using Resto.Front.Api.Attributes.JetBrains;
 using System.Xml.Serialization;
 using System.IO;
 

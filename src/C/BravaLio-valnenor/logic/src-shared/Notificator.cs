@@ -4,7 +4,6 @@ using System.Threading;
 using System.ComponentModel;
 using Resto.Front.Api;
 using Resto.Front.Api.UI;
-using Resto.Front.Api.Exceptions;
 
 namespace BribeZa
 {
