@@ -187,6 +187,10 @@ namespace BribeZaCoster.Tests
             Poll.Until(() => { Send("login " + name); Thread.Sleep(300); return Trace; }, t => t.Contains("FrontHost.Named"), "подписки плагина");
         }
 
+        /// <summary>Waits until the plug-in has listed its binds after the traced change of a bind.</summary>
+        public void WaitBinds(string change, int seconds = 20) =>
+            Poll.Until(() => Trace, t => Regex.IsMatch(t, Regex.Escape(change) + @"[\s\S]*LIST sMapWaiterCharger"), "привязки после " + change, seconds);
+
         public void SignIn(string name)
         {
             Login(name);

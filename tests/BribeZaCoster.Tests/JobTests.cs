@@ -253,10 +253,12 @@ namespace BribeZaCoster.Tests
                     slave.Wait("DrateRia Coster Plugin готов к работе");
                     slave.Login("Иван");
                     slave.SignIn("Пётр");
+                    slave.WaitBinds("SET sMapWaiterCharger[Иван] = 2");
                     slave.Send("menu 0");
                     slave.Wait("Иван [Вошел, зарядка: 2]");
                     slave.Send("");
                     master.Login("Пётр");
+                    master.WaitBinds("SET sMapWaiterCharger[Пётр] = 3");
                     master.Send("menu 0");
                     master.Wait("Пётр [Вошел, зарядка: 3]");
                     master.Send("");
@@ -266,7 +268,7 @@ namespace BribeZaCoster.Tests
                     Assert.DoesNotContain("hangup", master.Actions);
 
                     slave.Kill();
-                    Poll.Until(() => master.Trace, t => t.Contains("РазорваноВедущимПодключение"), "разрыв ведомого", 60);
+                    master.WaitBinds("REMOVE KEY ZERO VALUE sMapWaiterCharger.ContainsKey(Пётр)", 60);
                     master.Send("menu 0");
                     master.Wait("Пётр [Не вошел]");
                     master.Send("");
