@@ -243,19 +243,20 @@ namespace BribeZaCoster.Tests
         [Fact]
         public void Job08_MasterSharesBindsAndRelaysStation()
         {
+            string masterWaiter = string.Concat(Enumerable.Repeat("Иван", 30));
             using (var station = new Station())
             using (var master = new Terminal(Terminal.Config(station.Port)))
             {
-                master.SignIn("Иван");
+                master.SignIn(masterWaiter);
                 station.Wait("\"MSG\":70");
                 using (var slave = new Terminal(Slave))
                 {
                     slave.Wait("DrateRia Coster Plugin готов к работе");
-                    slave.Login("Иван");
+                    slave.Login(masterWaiter);
                     slave.SignIn("Пётр");
-                    slave.WaitBinds("SET sMapWaiterCharger[Иван] = 2");
+                    slave.WaitBinds($"SET sMapWaiterCharger[{masterWaiter}] = 2");
                     slave.Send("menu 0");
-                    slave.Wait("Иван [Вошел, зарядка: 2]");
+                    slave.Wait(masterWaiter + " [Вошел, зарядка: 2]");
                     slave.Send("");
                     master.Login("Пётр");
                     master.WaitBinds("SET sMapWaiterCharger[Пётр] = 3");
@@ -267,10 +268,13 @@ namespace BribeZaCoster.Tests
                     Assert.Contains("| coster = 9 | station = 3", slave.WaitAction("hangup"));
                     Assert.DoesNotContain("hangup", master.Actions);
 
+                    slave.SignIn("Анна");
+                    master.WaitBinds("SET sMapWaiterCharger[Анна] = 3");
                     slave.Kill();
-                    master.WaitBinds("REMOVE KEY ZERO VALUE sMapWaiterCharger.ContainsKey(Пётр)", 60);
+                    master.WaitBinds("REMOVE KEY ZERO VALUE sMapWaiterCharger.ContainsKey(Анна)", 60);
+                    master.Login("Анна");
                     master.Send("menu 0");
-                    master.Wait("Пётр [Не вошел]");
+                    master.Wait("Анна [Не вошел]");
                     master.Send("");
                 }
             }
@@ -312,14 +316,28 @@ namespace BribeZaCoster.Tests
                 string settings = web.DownloadString("http://localhost:7788/settings.js");
                 Assert.Contains("\"wla_ip\":\"127.0.0.1\",\"charger_number\":\"2\"", settings);
 
-                var post = (HttpWebRequest)WebRequest.Create("http://localhost:7788/settings.js");
-                post.Method = "POST";
-                post.Timeout = 5000;
-                byte[] body = Encoding.UTF8.GetBytes(settings.Replace("\"charger_number\":\"2\"", "\"charger_number\":\"5\""));
-                using (var stream = post.GetRequestStream())
-                    stream.Write(body, 0, body.Length);
-                using (var answer = (HttpWebResponse)post.GetResponse())
-                    Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                Func<string, string, HttpStatusCode> post = (origin, charger) =>
+                {
+                    var request = (HttpWebRequest)WebRequest.Create("http://localhost:7788/settings.js");
+                    request.Method = "POST";
+                    request.Timeout = 5000;
+                    request.Headers["Origin"] = origin;
+                    byte[] body = Encoding.UTF8.GetBytes(settings.Replace("\"charger_number\":\"2\"", "\"charger_number\":\"" + charger + "\""));
+                    using (var stream = request.GetRequestStream())
+                        stream.Write(body, 0, body.Length);
+                    try
+                    {
+                        using (var answer = (HttpWebResponse)request.GetResponse())
+                            return answer.StatusCode;
+                    }
+                    catch (WebException e) when (e.Response != null)
+                    {
+                        return ((HttpWebResponse)e.Response).StatusCode;
+                    }
+                };
+                Assert.Equal(HttpStatusCode.Forbidden, post("http://example.com", "6"));
+                Assert.Contains("\"charger_number\":\"2\"", web.DownloadString("http://localhost:7788/settings.js"));
+                Assert.Equal(HttpStatusCode.OK, post("http://localhost:7788", "5"));
                 Assert.Contains("\"charger_number\":\"5\"", web.DownloadString("http://localhost:7788/settings.js"));
                 Assert.Contains("\"charger_number\":\"5\"", File.ReadAllText(terminal.SettingsFile));
             }

@@ -36,7 +36,7 @@ namespace BribeZaCoster.Tests
         }
 
         [Fact]
-        public void ExtractJsonPacketsReadsOneFrameTwoFramesAndLogsBadCrc()
+        public void PacketsAreExtractedFromFramesAndRepeaterJsonAndSplitAndBadCrcIsDropped()
         {
             Assert.Equal(32, PacketParser.ExtractJsonPackets(Frame("{\"MSG\":32,\"SRC_AD\":7}")).Single().MSG);
 
@@ -47,8 +47,11 @@ namespace BribeZaCoster.Tests
             byte[] bad = Frame("{\"MSG\":31,\"MID\":77}");
             bad[bad.Length - 1] ^= 0x55;
             Assert.False(PacketParser.checkCRC(bad));
-            PacketParser.ExtractJsonPackets(bad);
+            Assert.Empty(PacketParser.ExtractJsonPackets(bad));
             Assert.Contains("НеверноеCRCПакета", File.ReadAllText(TraceFile));
+
+            Assert.Equal(new[] { 3, 0 }, PacketParser.ExtractJsonPackets(Encoding.UTF8.GetBytes("{\"REQ\":3777,\"MSG\":3,\"RES\":\"Пётр\"}{\"REQ\":3777,\"MSG\":0,\"RES\":\"Анна\"}")).Select(m => m.MSG));
+            Assert.Equal(new[] { "{\"MSG\":1" }, PacketParser.SplitPackets("{\"MSG\":1"));
         }
 
         [Fact]
@@ -83,13 +86,44 @@ namespace BribeZaCoster.Tests
             Assert.True(read.slave_repeater_mode);
             Assert.Equal(8000, read.coster_answer_waiting);
 
-            File.WriteAllText(dir + "broken.json", "{\"charger_number\":");
+            File.WriteAllText(dir + "broken.json", "{\"remote_vault_password\":\"пароль-хранилища\" \"charger_number\":4}");
             Assert.Equal(Settings.toJson(new Settings()), Settings.toJson(Settings.getFromFileExt("broken.json", dir)));
+            Assert.DoesNotContain("пароль-хранилища", File.ReadAllText(TraceFile));
             Assert.Equal(Settings.toJson(new Settings()), Settings.toJson(Settings.getFromFileExt("missing.json", dir)));
 
             var custom = new Settings { wla_ip = "127.0.0.1", charger_number = 7, radio_log = true, remote_vault_user = "касса", coster_alert_retrains = 3 };
             Assert.True(Settings.writeToFileExt(custom, "b.json", dir));
             Assert.Equal(Settings.toJson(custom), Settings.toJson(Settings.getFromFileExt("b.json", dir)));
+        }
+
+        [Fact]
+        public void LogLinesAndNoticesFromManyThreadsAreAllQueued()
+        {
+            var logs = (Queue<string>)typeof(Http).GetField("sMessages", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var notices = (System.Collections.ICollection)typeof(FrontNotifications).GetField("sQueue", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var failures = new List<Exception>();
+            var threads = Enumerable.Range(0, 4).Select(_ => new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < 100000; i++)
+                    {
+                        Http.sendLog("строка лога");
+                        FrontNotifications.Warning("уведомление");
+                    }
+                }
+                catch (Exception e)
+                {
+                    lock (failures)
+                        failures.Add(e);
+                }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.Empty(failures);
+            Assert.Equal(400000, notices.Count);
+            Assert.Equal(50, logs.Count);
+            Assert.All(logs, line => Assert.Equal("строка лога", line));
         }
 
         [Fact]

@@ -46,9 +46,9 @@ namespace BribeZa
 
                 Log.TraceInfo($"ОтправляетсяОтветАктивацияКостера, ТИП: {(int)Radio.MsgType.CosterActivate}, КОСТЕР: {rParams["DST_AD"]}", 30);
                 int mid = Radio.Send(Radio.MsgType.CosterActivate, rParams);
-                mSendedMsgIds.Add(mid);
 
                 mDataMutex.WaitOne();
+                mSendedMsgIds.Add(mid);
                 long ttt = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
                 mAlertCosters.Add(new AlertItem(costerId, ttt, 1));
                 mDataMutex.ReleaseMutex();
@@ -65,17 +65,25 @@ namespace BribeZa
 
         public override void ProcessMessage(Message msg)
         {
-            if (mAlertCosters.Count == 0 || mSendedMsgIds.Count == 0)
-                return;
-
-            if (31 == msg.MSG && sort && mSendedMsgIds.Contains(msg.MID))
+            mDataMutex.WaitOne();
+            try
             {
-                sort = false;
+                if (mAlertCosters.Count == 0 || mSendedMsgIds.Count == 0)
+                    return;
 
-                Log.TraceInfo($" + ПринятоПодтверждениеОтправкиОтветаАктивацияКостера, ТИП: {msg.MSG}, КОСТЕР: {mAlertCosters[0].addr}", 40);
-                Delivered(mAlertCosters[0].addr);
-                ResetCosters();
-                mSendedMsgIds.Clear();
+                if (31 == msg.MSG && sort && mSendedMsgIds.Contains(msg.MID))
+                {
+                    sort = false;
+
+                    Log.TraceInfo($" + ПринятоПодтверждениеОтправкиОтветаАктивацияКостера, ТИП: {msg.MSG}, КОСТЕР: {mAlertCosters[0].addr}", 40);
+                    Delivered(mAlertCosters[0].addr);
+                    ResetCosters();
+                    mSendedMsgIds.Clear();
+                }
+            }
+            finally
+            {
+                mDataMutex.ReleaseMutex();
             }
         }
 

@@ -29,7 +29,8 @@ namespace BribeZa
         {
 
             Dictionary<String, String> rParams = new Dictionary<string, string>();
-            rParams["DST_AD"] = Front.NormalizeOrderNumber(costerId).ToString();
+            costerId = Front.NormalizeOrderNumber(costerId);
+            rParams["DST_AD"] = costerId.ToString();
 
             Log.TraceInfo($"ОтправляетсяСменаАдресаКостера, ТИП: {(int)Radio.MsgType.CosterNumberSending}, КОСТЕР: {rParams["DST_AD"]}", 60);
             int mid = Radio.Send(Radio.MsgType.CosterNumberSending, rParams);
@@ -55,16 +56,24 @@ namespace BribeZa
                 return;
             }
 
-            if (mAlertCosters.Count == 0)
-                return;
-
-            if (34 == msg.ACK_MSG && 31 == msg.MSG && msg.SRC_AD == mCurrentAttachingId)
+            mDataMutex.WaitOne();
+            try
             {
-                mCurrentAttachingId = -1;
+                if (mAlertCosters.Count == 0)
+                    return;
 
-                Log.TraceInfo($" + ПринятОтветСменаАдресаКостера, ТИП: {msg.MSG}/ПОДТИП: {msg.ACK_MSG}, КОСТЕР: {msg.SRC_AD}, ЗАРЯДКА: {charger}", 70);
-                Delivered(mAlertCosters[0].addr);
-                ResetCosters();
+                if (34 == msg.ACK_MSG && 31 == msg.MSG && msg.SRC_AD == mCurrentAttachingId)
+                {
+                    mCurrentAttachingId = -1;
+
+                    Log.TraceInfo($" + ПринятОтветСменаАдресаКостера, ТИП: {msg.MSG}/ПОДТИП: {msg.ACK_MSG}, КОСТЕР: {msg.SRC_AD}, ЗАРЯДКА: {charger}", 70);
+                    Delivered(mAlertCosters[0].addr);
+                    ResetCosters();
+                }
+            }
+            finally
+            {
+                mDataMutex.ReleaseMutex();
             }
         }
 

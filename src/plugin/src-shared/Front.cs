@@ -524,26 +524,28 @@ namespace BribeZa {
             var readyOrdersDisposable = PluginContext.Notifications
                 .KitchenOrderChanged
                 .Subscribe(order => ProcessKitchenOrder(order, PluginContext.Operations));
+            subscriptions.Add(readyOrdersDisposable);
 
             var unreadyOrdersDisposable = PluginContext.Notifications
                 .OrderChanged
                 .Subscribe(order => ProcessBillOrder(order, PluginContext.Operations));
+            subscriptions.Add(unreadyOrdersDisposable);
 
-            PluginContext.Notifications
+            subscriptions.Add(PluginContext.Notifications
                 .UserChanged
-                .Subscribe(user => OnUserChanged(user));
+                .Subscribe(user => OnUserChanged(user)));
 
-            PluginContext.Notifications
+            subscriptions.Add(PluginContext.Notifications
                 .UserSessionChanged
-                .Subscribe(sessionUser => OnUserSessionChanged(sessionUser));
+                .Subscribe(sessionUser => OnUserSessionChanged(sessionUser)));
 
-            PluginContext.Notifications
+            subscriptions.Add(PluginContext.Notifications
                 .CafeSessionOpening
-                .Subscribe(x => CafeSessionOpening(x.Item1));
+                .Subscribe(x => CafeSessionOpening(x.Item1)));
 
-            PluginContext.Notifications
+            subscriptions.Add(PluginContext.Notifications
                 .CafeSessionClosing
-                .Subscribe(x => CafeSessionClosing(x.Item1));
+                .Subscribe(x => CafeSessionClosing(x.Item1)));
 
             subscriptions.Add(PluginContext.Notifications.CurrentUserChanged.Subscribe(currentUser => OnCurrentUserChanged(currentUser)));
         }
@@ -574,6 +576,7 @@ namespace BribeZa {
                         readReq.Method = WebRequestMethods.Ftp.ListDirectory;
                         FtpWebResponse webResponse = ((FtpWebResponse)readReq.GetResponse());
                         Log.TraceInfo("webResponse = "+webResponse + "|" + webResponse.StatusCode);
+                        webResponse.Close();
                         readable = true;
                     }
                     catch (Exception e0) { Log.TraceInfo(" - CANNOT READ FTP DIR : " + path_to_dir + "|" + e0.Message); readable = false; }
@@ -588,6 +591,7 @@ namespace BribeZa {
                         writeRequest.Method = WebRequestMethods.Ftp.MakeDirectory;
                         FtpWebResponse webResponse = ((FtpWebResponse)writeRequest.GetResponse());
                         Log.TraceInfo("webResponse = " + webResponse + "|" + webResponse.StatusCode);
+                        webResponse.Close();
                         if (webResponse.StatusCode != FtpStatusCode.PathnameCreated)
                         {
                             Log.TraceInfo(" - CANNOT CREATE FTP DIR : " + path_to_dir); readableAfterCreating = false;

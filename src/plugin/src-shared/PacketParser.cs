@@ -36,7 +36,7 @@ namespace BribeZa
             try
             {
                 int indOfCLB = raw.IndexOf('}');
-                if (raw.Length - indOfCLB <= 2)
+                if (indOfCLB < 0 || raw.Length - indOfCLB <= 2)
                 {
                     dataList.Add(raw); ;
                     return dataList;
@@ -44,8 +44,8 @@ namespace BribeZa
                 do
                 {
 
-                    dataList.Add(raw.Substring(0, indOfCLB + 3));
-                    raw = raw.Remove(0, indOfCLB + 3);
+                    dataList.Add(raw.Substring(0, Math.Min(indOfCLB + 3, raw.Length)));
+                    raw = raw.Remove(0, Math.Min(indOfCLB + 3, raw.Length));
                     indOfCLB = raw.IndexOf('}');
                 } while (raw.Contains<char>('}'));
             }
@@ -59,7 +59,8 @@ namespace BribeZa
         public static List<Message> ExtractJsonPackets(byte[] data)
         {
             StringBuilder crcBuilder = new StringBuilder();
-            string raw = crcBuilder.Append(Encoding.UTF8.GetString(data)).ToString();
+            Encoding bytesAsChars = Encoding.GetEncoding("iso-8859-1");
+            string raw = crcBuilder.Append(bytesAsChars.GetString(data)).ToString();
             List<Message> lms = new List<Message>();
 
             Log.TraceInfo($"ПринятыеДанные " + BitConverter.ToString(data));
@@ -75,17 +76,15 @@ namespace BribeZa
                     string json = "";
                     if (ma.Success)
                     {
-                        json = ma.Groups[1].Value;
-                        if (json.Length > 2)
-                        {
-                            lms.Add(Message.fromJson(json));
-                        }
+                        json = Encoding.UTF8.GetString(bytesAsChars.GetBytes(ma.Groups[1].Value));
                     }
+                    bool valid = json.Length > 2;
 
                     Log.TraceInfo($"ПроверяемыеДанные {BitConverter.ToString(data)}, " +
                         $"ИнтерпретированоСообщение[from {indStart} to {indEnd}]: {json}");
 
-                    if (indStart >= 4 && indEnd <= raw.Length - 3)
+                    bool framed = indStart >= 4 && indEnd <= raw.Length - 3;
+                    if (framed)
                     {
                         int len = BitConverter.ToUInt16(new byte[] { data[indStart - 3], data[indStart - 2] }, 0);
                         if (data[indStart - 4] == 0 && data.Length >= len && len == indEnd - indStart + 1 + 6)
@@ -94,6 +93,7 @@ namespace BribeZa
                             bool result = PacketParser.checkCRC(through);
                             if (!result)
                             {
+                                valid = false;
                                 string ss = crcBuilder.Append(Encoding.UTF8.GetString(through)).ToString();
                                 Log.TraceInfo(" - НеверноеCRCПакета "
                                     + (ss.Length >= (indEnd - indStart + 1 + 6) ? ss.Substring(indStart - 4, indEnd - indStart + 1 + 6) : ss) + ",  "
@@ -102,13 +102,21 @@ namespace BribeZa
                         }
                         else
                         {
+                            valid = false;
                             Log.TraceInfo(" - НевернаяДлинаПакета " + raw.Substring(indStart - 4) + ",  "
                                                 + $" [{indStart} to {indEnd}], РасчетнаяДлина = {len}, ФактическаяДлина = {indEnd - indStart + 1 + 6}");
                         }
                     }
 
-                    Log.TraceInfo("ОбработанныйБуфер " + raw.Substring(0, indEnd + 3));
-                    raw = raw.Remove(0, indEnd + 3);
+                    if (valid)
+                    {
+                        lms.Add(Message.fromJson(json));
+                    }
+
+                    int processed = indEnd + (framed ? 3 : 1);
+                    Log.TraceInfo("ОбработанныйБуфер " + raw.Substring(0, processed));
+                    raw = raw.Remove(0, processed);
+                    data = data.Skip(processed).ToArray();
                 }
                 catch (Exception e)
                 {

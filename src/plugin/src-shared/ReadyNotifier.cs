@@ -26,14 +26,14 @@ namespace BribeZa
             if (msg.CHR_N < 0) CHR_N = msg.DAT;
             //При настройке на один радиоканал:
             if (Settings.sGlobalSettings.radio_group != msg.R_GRP || Settings.sGlobalSettings.charger_number != CHR_N) return;
+            mDataMutex.WaitOne();
             if (1 == msg.ACK_MSG && (int)Radio.MsgSendCode.CosterActivate == msg.MSG && mAlertCosters.Find(item => item.addr == msg.SRC_AD) != null) 
             {
                 Log.log("Костер " + msg.SRC_AD + " получил оповещение о готовности заказа", "info");
-                mDataMutex.WaitOne();
                 mAlertCosters.RemoveAll(item => item.addr == msg.SRC_AD);
                 Delivered(msg.SRC_AD);
-                mDataMutex.ReleaseMutex();
             }
+            mDataMutex.ReleaseMutex();
         }
 
         public ReadyNotifier() 

@@ -3,6 +3,7 @@ using BribeZa;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -78,6 +79,7 @@ namespace ObnoZa
             {
                 try
                 {
+                    mRepeater?.Dispose();
                     mRepeater = new TcpClient();
                     while (!mRepeater.Connected)
                     {
@@ -116,14 +118,14 @@ namespace ObnoZa
                         {
 							mLastRecv = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
 							byte[] buffer = new byte[256];
-                            StringBuilder sMessage = new StringBuilder();
+                            MemoryStream sMessage = new MemoryStream();
                             int bytes = 0;
                             while (mStream.DataAvailable)
                             {
                                 bytes = mStream.Read(buffer, 0, buffer.Length);
-                                sMessage.Append(Encoding.UTF8.GetString(buffer, 0, bytes));
+                                sMessage.Write(buffer, 0, bytes);
                             }
-                            String sM = sMessage.ToString();
+                            String sM = Encoding.UTF8.GetString(sMessage.ToArray());
 
                             Log.TraceInfo($"ПринятоВедомым (от Ведущего {mRepeaterIp}:{Settings.REPEATER_PORT}) {sM}");
 

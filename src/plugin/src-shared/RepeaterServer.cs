@@ -3,6 +3,7 @@ using BribeZa;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -87,14 +88,15 @@ namespace ObnoZa
                         }
 
                         HashSet<String> broken = new HashSet<string>();
+                        mClientsMutex.WaitOne();
                         foreach (String ip in mClients.Keys)
                         {
                             if (!mClients[ip].Connected)
                                 broken.Add(ip);
                         }
-                        mClientsMutex.WaitOne();
                         foreach (String ip in broken)
                         {
+                            mClients[ip].Close();
                             mClients.Remove(ip);
                             Log.TraceInfo(" + РазорваноВедущимПодключение: Ведомый " + ip);
                             SlavePluginDisconnected.Invoke(ip);
@@ -118,6 +120,7 @@ namespace ObnoZa
 
 
 
+                        mClientsMutex.WaitOne();
                         foreach (String ip in mClients.Keys)
                         {
 
@@ -130,14 +133,14 @@ namespace ObnoZa
 
                                     NetworkStream ns = client.GetStream();
                                     byte[] buffer = new byte[256];
-                                    StringBuilder sMessage = new StringBuilder();
+                                    MemoryStream sMessage = new MemoryStream();
                                     int bytes = 0;
                                     while (ns.DataAvailable)
                                     {
                                         bytes = ns.Read(buffer, 0, buffer.Length);
-                                        sMessage.Append(Encoding.UTF8.GetString(buffer, 0, bytes));
+                                        sMessage.Write(buffer, 0, bytes);
                                     }
-                                    String sM = sMessage.ToString();
+                                    String sM = Encoding.UTF8.GetString(sMessage.ToArray());
 
                                     Log.TraceInfo(" + ПринятоВедущим (от Ведомого " + ip + "): " + sM);
 
@@ -173,6 +176,7 @@ namespace ObnoZa
                                 Log.TraceInfo(" - ИсключениеОбменаПовторителя \n" + eX.Message + " \n" + eX.StackTrace);
                             }
                         }
+                        mClientsMutex.ReleaseMutex();
 
                     }
 
@@ -196,11 +200,12 @@ namespace ObnoZa
         public void AddClient(TcpClient c)
         {
             string ip = ((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString();
+            mClientsMutex.WaitOne();
             if (mClients.ContainsKey(ip))
             {
+                mClients[ip].Close();
                 mClients.Remove(ip);
             }
-            mClientsMutex.WaitOne();
             mClients.Add(ip, c);
             mClientsMutex.ReleaseMutex();
         }

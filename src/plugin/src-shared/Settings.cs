@@ -44,7 +44,7 @@ namespace BribeZa
             Dictionary<string, string> obj = toDictionary(s);
             return mSerializer.Serialize(obj);
         }
-        private static string toLogJson(Settings s)
+        public static string toLogJson(Settings s)
         {
             if (mSerializer == null) mSerializer = new JavaScriptSerializer();
             Dictionary<string, string> obj = toDictionary(s);
@@ -106,9 +106,11 @@ namespace BribeZa
             byte[] tmp = new byte[65536];
             try
             {
-                f = File.OpenRead(path);
-                tmp = new byte[f.Length];
-                f.Read(tmp, 0, tmp.Length);
+                using (f = File.OpenRead(path))
+                {
+                    tmp = new byte[f.Length];
+                    f.Read(tmp, 0, tmp.Length);
+                }
                 try
                 {
                     Settings s = fromJson(Encoding.Default.GetString(tmp));
@@ -118,7 +120,7 @@ namespace BribeZa
                 }
                 catch (Exception e)
                 {
-                    Log.TraceInfo($" - ИсключениеПарсингаКонфига {Encoding.Default.GetString(tmp)} :\nСброшен на " + toJson(new Settings()) + " \n" + e.Message + " \n" + e.StackTrace);
+                    Log.TraceInfo($" - ИсключениеПарсингаКонфига {path} :\nСброшен на " + toJson(new Settings()) + " \n" + e.GetType().Name + " \n" + e.StackTrace);
                 }
             }
             catch (Exception e)

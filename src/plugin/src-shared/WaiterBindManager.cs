@@ -102,6 +102,11 @@ namespace BribeZa
                     Log.TraceInfo("RESET Waiter = " + Waiter);
                 }
             }
+            else if (user == Waiter)
+            {
+                Waiter = null;
+                Log.TraceInfo("RESET Waiter = " + Waiter);
+            }
 
             Log.TraceInfo("LIST sMapWaiterCharger = " + string.Join("\n", sMapWaiterCharger));
         }

@@ -212,9 +212,12 @@ namespace BribeZa
                 try
                 {
                     mutexQueue.WaitOne();
-                    byte[] msg = sendingQueu.Dequeue();
+                    byte[] msg = sendingQueu.Peek();
                     mutexQueue.ReleaseMutex();
                     mStream.Write(msg, 0, msg.Length);
+                    mutexQueue.WaitOne();
+                    sendingQueu.Dequeue();
+                    mutexQueue.ReleaseMutex();
                     StringBuilder response = new StringBuilder();
                     response.Append(System.Text.Encoding.UTF8.GetString(msg));
                     Log.TraceInfo("ОтправляетсяНаБпа " + response.ToString());
@@ -222,7 +225,6 @@ namespace BribeZa
                 catch (Exception ex)
                 {
                     Log.TraceInfo(" - ИсключениеОтправкиНаБпа \n" + ex.Message + " \n" + ex.StackTrace);
-                    mutexQueue.ReleaseMutex();
                 }
             }
         }

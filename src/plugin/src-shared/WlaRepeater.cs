@@ -151,9 +151,9 @@ namespace BribeZa
                 Log.TraceInfo(string.Format("ПривязываетКлиентМенеджеровСтанции IP {0} Менеджер {1}: Станция {2}", ip, bind.Item1, bind.Item2));
                 if (ip != null)
                 {
-                    if (!mMapIpBinding.ContainsKey(ip) && Settings.sGlobalSettings.charger_number != bind.Item2)
+                    if (Settings.sGlobalSettings.charger_number != bind.Item2)
                     {
-                        mMapIpBinding.Add(ip, bind);
+                        mMapIpBinding[ip] = bind;
                     }
                 }
                 WaiterBindManager.SetBindFromRemote(bind);

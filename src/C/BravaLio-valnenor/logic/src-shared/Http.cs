@@ -12,7 +12,12 @@ namespace BribeZa
     {
         public static void sendLog(string msg)
         {
-            sMessages.Enqueue(msg);
+            lock (sMessages)
+            {
+                sMessages.Enqueue(msg);
+                while (sMessages.Count > LOGS_QUEUE_MAX_LENGTH)
+                    sMessages.Dequeue();
+            }
         }
 
         public static void activate()
@@ -85,8 +90,11 @@ namespace BribeZa
                         else if (request.RawUrl == "/log.js")
                         {
                             string message = "";
-                            for (int i = 0; sMessages.Count > 0 && i <= 10; i++)
-                                message += sMessages.Dequeue() + "\n";
+                            lock (sMessages)
+                            {
+                                for (int i = 0; sMessages.Count > 0 && i <= 10; i++)
+                                    message += sMessages.Dequeue() + "\n";
+                            }
                             HttpListenerResponse response = ctx.Response;
                             response.ContentType = "text/html; charset=UTF-8";
                             byte[] buffer = Encoding.UTF8.GetBytes(message);
@@ -95,8 +103,11 @@ namespace BribeZa
                             {
                                 output.Write(buffer, 0, buffer.Length);
                             }
-                            while (sMessages.Count > LOGS_QUEUE_MAX_LENGTH)
-                                sMessages.Dequeue();
+                            lock (sMessages)
+                            {
+                                while (sMessages.Count > LOGS_QUEUE_MAX_LENGTH)
+                                    sMessages.Dequeue();
+                            }
                         }
                         else if (request.RawUrl == "/settings.js")
                         {
@@ -112,7 +123,12 @@ namespace BribeZa
                     }
                     else if (request.HttpMethod == "POST")
                     {
-                        if (request.RawUrl == "/settings.js")
+                        string origin = request.Headers["Origin"];
+                        if (origin != null && origin != "http://" + LOG_IP + ":" + LOG_PORT)
+                        {
+                            ctx.Response.StatusCode = (int)HttpStatusCode.Forbidden;
+                        }
+                        else if (request.RawUrl == "/settings.js")
                         {
                             string message;
                             using (StreamReader reader = new StreamReader(request.InputStream, request.ContentEncoding))
@@ -120,7 +136,7 @@ namespace BribeZa
                                 message = reader.ReadToEnd();
                             }
                             Settings s = Settings.fromJson(message);
-                            Log.TraceInfo(" + АктуализированКонфиг " + Settings.toJson(s));
+                            Log.TraceInfo(" + АктуализированКонфиг " + Settings.toLogJson(s));
 
                             string oldWlaIp = Settings.sGlobalSettings.wla_ip;
                             Settings.sGlobalSettings = s;
@@ -131,10 +147,12 @@ namespace BribeZa
                             ctx.Response.Close();
                         }
                     }
+                    ctx.Response.Close();
                 }
                 catch (Exception ex)
                 {
                     Log.log("Ошика hhtp " + ex.Message + " " + ex.StackTrace, "err");
+                    ctx.Response.Abort();
                 }
             }
         }

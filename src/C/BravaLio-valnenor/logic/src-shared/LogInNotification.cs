@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Timers;
 
 namespace BribeZa
@@ -51,6 +52,7 @@ namespace BribeZa
                 FrontNotifications.Error("Необходимо войти в плагин DrateRia");
             }
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void DeactivateControlActivateCosterAfterBillOrder()
         {
             flag_show_notification = false;
@@ -61,6 +63,7 @@ namespace BribeZa
             Front.mUsedOrder = -1;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StartControlActivateCosterAfterBillOrder()
         {
             FrontNotifications.Warning("Снимите костер с зарядочной станции.");
@@ -69,6 +72,7 @@ namespace BribeZa
             current_number_of_attempts = 1;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void OnTimedEventCoster1(object source, ElapsedEventArgs e)
         {
             if (flag_show_notification)
@@ -80,6 +84,7 @@ namespace BribeZa
 
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void OnTimedEventCoster2(object source, ElapsedEventArgs e)
         {
             if (flag_show_notification)
@@ -90,6 +95,7 @@ namespace BribeZa
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void OnTimedEventCoster3(object source, ElapsedEventArgs e)
         {
             FrontNotifications.Error("Заказ " + Front.mUsedOrder.ToString()+ " не был привязан к костерам после 3-х попыток");
@@ -106,6 +112,7 @@ namespace BribeZa
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void CheckCurrentNumberOfAttempts()
         {
             switch (current_number_of_attempts)

@@ -80,11 +80,7 @@ namespace BribeZa
                 int resIndex = query.IndexOf("RES");
                 int qouteIndex = resIndex + 5;
                 string cutted_query = query.Substring(0, qouteIndex);
-                Encoding utf8enc = Encoding.GetEncoding("utf-8");
-                Encoding win1251enc = Encoding.GetEncoding("windows-1251");
-                byte[] win1251bytes = win1251enc.GetBytes(msg.RES);
-                byte[] utf8bytes = Encoding.Convert(win1251enc, utf8enc, win1251bytes);
-                cutted_query += "\"" + utf8enc.GetString(utf8bytes) + "\"";
+                cutted_query += mSerializer.Serialize(msg.RES);
                 return cutted_query + "}";
             }
             return mSerializer.Serialize(dict);

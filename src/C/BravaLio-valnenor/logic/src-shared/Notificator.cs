@@ -30,17 +30,26 @@ namespace BribeZa
 
         public static void Error(string message)
         {
-            sQueue.Enqueue(new Message(message, LogType.Err));
+            lock (sQueue)
+            {
+                sQueue.Enqueue(new Message(message, LogType.Err));
+            }
         }
 
         public static void Notification(string message)
         {
-            sQueue.Enqueue(new Message(message, LogType.Info));
+            lock (sQueue)
+            {
+                sQueue.Enqueue(new Message(message, LogType.Info));
+            }
         }
 
         public static void Warning(string message)
         {
-            sQueue.Enqueue(new Message(message, LogType.Warn));
+            lock (sQueue)
+            {
+                sQueue.Enqueue(new Message(message, LogType.Warn));
+            }
         }
 
         public FrontNotifications()
@@ -53,22 +62,27 @@ namespace BribeZa
         private void Work(object sender, DoWorkEventArgs e)
         {
             Log.TraceInfo("СтартуетМодульНапоминанийКассы");
-            try
+            while (true)
             {
-                while (true)
+                try
                 {
                     long current = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
                     if (sQueue.Count > 0 && current - sLastShow > Settings.sGlobalSettings.iiko_message_timeout * 1000)
                     {
-                        Show(sQueue.Dequeue());
+                        Message msg;
+                        lock (sQueue)
+                        {
+                            msg = sQueue.Dequeue();
+                        }
+                        Show(msg);
                         sLastShow = current;
                     }
                     Thread.Sleep(50);
                 }
-            }
-            catch (Exception ex)
-            {
-                Log.TraceInfo($" - ИсключениеМодульНапоминанияКассы \n" + ex.Message + " \n" + ex.StackTrace);
+                catch (Exception ex)
+                {
+                    Log.TraceInfo($" - ИсключениеМодульНапоминанияКассы \n" + ex.Message + " \n" + ex.StackTrace);
+                }
             }
         }
 
