@@ -191,9 +191,11 @@ namespace BribeZaCoster.Tests
         public void WaitBinds(string change, int seconds = 20) =>
             Poll.Until(() => Trace, t => Regex.IsMatch(t, Regex.Escape(change) + @"[\s\S]*LIST sMapWaiterCharger"), "привязки после " + change, seconds);
 
+        /// <summary>Signs the user in once the plug-in's login worker has set up its timers, as its first reminder shows.</summary>
         public void SignIn(string name)
         {
             Login(name);
+            Wait("Необходимо войти в плагин DrateRia", seconds: 30);
             int before = Lines.Length;
             Send("menu 0");
             string item = Poll.Until(() => Lines.Skip(before).FirstOrDefault(l => l.Contains(": " + name + " ")), l => l != null, "пункт " + name);
