@@ -49,8 +49,8 @@ namespace BribeZa
 
                 mDataMutex.WaitOne();
                 mSendedMsgIds.Add(mid);
-                long ttt = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
-                mAlertCosters.Add(new AlertItem(costerId, ttt, 1));
+                long now = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
+                mAlertCosters.Add(new AlertItem(costerId, now, 1));
                 mDataMutex.ReleaseMutex();
             }
             
@@ -105,10 +105,10 @@ namespace BribeZa
 
                     try
                     {
-                        long ttt = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
+                        long now = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
                         foreach (AlertItem ai in mAlertCosters)
                         {
-                            if (ttt - ai.lastAlert >= Settings.sGlobalSettings.coster_answer_waiting)
+                            if (now - ai.lastAlert >= Settings.sGlobalSettings.coster_answer_waiting)
                             {
                                 Dictionary<String, String> rParams = new Dictionary<string, string>();
                                 rParams["DST_AD"] = ai.addr.ToString();
@@ -117,7 +117,7 @@ namespace BribeZa
                                 int mid = Radio.Send(Radio.MsgType.CosterActivate, rParams);
                                 mSendedMsgIds.Add(mid);
 
-                                ai.lastAlert = ttt;
+                                ai.lastAlert = now;
                                 ai.countRetrains++;
                             }
                         }
@@ -126,7 +126,7 @@ namespace BribeZa
                             if (ai.countRetrains > Settings.sGlobalSettings.coster_attach_retrains)
                             {
                                 Log.TraceInfo($" - НеПринятоПодтверждениеОтправкиОтветаАктивацияКостера, КОСТЕР: {ai.addr}, ПОПЫТКА: {ai.countRetrains}", 32);
-                                NotDlivered(ai.addr);
+                                NotDelivered(ai.addr);
                                 mSendedMsgIds.Clear();
                             }
                         }

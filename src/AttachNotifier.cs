@@ -38,8 +38,8 @@ namespace BribeZa
             mCurrentAttachingId = costerId;
 
             mDataMutex.WaitOne();
-            long ttt = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
-            mAlertCosters.Add(new AlertItem(costerId, ttt, 1));
+            long now = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
+            mAlertCosters.Add(new AlertItem(costerId, now, 1));
             mDataMutex.ReleaseMutex();
         }
 
@@ -87,10 +87,10 @@ namespace BribeZa
 
                     try
                     {
-                        long ttt = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
+                        long now = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
                         foreach (AlertItem ai in mAlertCosters)
                         {
-                            if (ttt - ai.lastAlert > Settings.sGlobalSettings.coster_answer_waiting && ai.countRetrains <= Settings.sGlobalSettings.coster_attach_retrains)
+                            if (now - ai.lastAlert > Settings.sGlobalSettings.coster_answer_waiting && ai.countRetrains <= Settings.sGlobalSettings.coster_attach_retrains)
                             {
 
                                 Dictionary<String, String> rParams = new Dictionary<string, string>();
@@ -99,7 +99,7 @@ namespace BribeZa
                                 Log.TraceInfo($"ПовторОтправляетсяСменаАдресаКостера, ТИП: {(int)Radio.MsgType.CosterNumberSending}, КОСТЕР: {rParams["DST_AD"]}, ПОПЫТКА: {ai.countRetrains}", 61);
                                 int mid = Radio.Send(Radio.MsgType.CosterNumberSending, rParams);
 
-                                ai.lastAlert = ttt;
+                                ai.lastAlert = now;
                                 ai.countRetrains++;
                             }
 
@@ -108,7 +108,7 @@ namespace BribeZa
                                 Log.log("Костер " + ai.addr + " не привязан за " + Settings.sGlobalSettings.coster_attach_retrains + " попыток отправки", "error");
 
                                 Log.TraceInfo($" - НеПринятОтветСменаАдресаКостера, КОСТЕР: {ai.addr}, ПОПЫТКА: {ai.countRetrains - 1}", 62);
-                                NotDlivered(ai.addr);
+                                NotDelivered(ai.addr);
                                 ResetCosters();
                                 break;
                             }

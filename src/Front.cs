@@ -29,7 +29,7 @@ namespace BribeZa {
         private WlaConnector mWlaWorker;
 
         public static int mUsedOrder = -1;
-        public static HashSet<int> mSetForCHeckingBinding = new HashSet<int>();
+        public static HashSet<int> mSetForCheckingBinding = new HashSet<int>();
         public static int prevOrderNumber = 0;
 
         private readonly string BTN_TEXT_SIGN_IN = "Костер плагин: \n Вход";
@@ -263,9 +263,9 @@ namespace BribeZa {
                     mLogIn.DeactivateControlActivateCosterAfterBillOrder();
                     mUsedOrder = -1;
                     prevOrderNumber = order;
-                    if (mSetForCHeckingBinding.Contains(order))
+                    if (mSetForCheckingBinding.Contains(order))
                     {
-                        mSetForCHeckingBinding.Remove(order);
+                        mSetForCheckingBinding.Remove(order);
                     }
                 }
                 if (mMapOrderCoster.ContainsKey(order))
@@ -301,9 +301,9 @@ namespace BribeZa {
                 mActivateNotifier.DeactivateControlActivateCoster();
                 mLogIn.DeactivateControlActivateCosterAfterBillOrder();
                 prevOrderNumber = orderAttachedToCoster;
-                if (mSetForCHeckingBinding.Contains(orderAttachedToCoster))
+                if (mSetForCheckingBinding.Contains(orderAttachedToCoster))
                 {
-                    mSetForCHeckingBinding.Remove(orderAttachedToCoster);
+                    mSetForCheckingBinding.Remove(orderAttachedToCoster);
                 }
                 Log.TraceInfo(String.Format(" + ОсуществленаСменаАдресаКостера, КОСТЕР: {0}, ЗАКАЗ: {1}", costerId, orderAttachedToCoster));
                 Log.ActionsLog(" | " +
@@ -345,7 +345,7 @@ namespace BribeZa {
                     mMapOrderCoster.Add(mUsedOrder, NormalizeOrderNumber(mUsedOrder));
                     mWaitingCoster = -1;
 
-                    if (mActivateNotifier.HashNotified())
+                    if (mActivateNotifier.HasNotified())
                     {
                         Log.TraceInfo(String.Format(" + ОсуществленаАктивацияКостера, КОСТЕР: {0}, ЗАКАЗ: {1}", costerId, mUsedOrder));
                         Log.ActionsLog(" | " +
@@ -647,7 +647,7 @@ namespace BribeZa {
         {
             Log.TraceInfo("");
             mKitchensFree.Clear();
-            mSetForCHeckingBinding.Clear();
+            mSetForCheckingBinding.Clear();
             WaiterBindManager.SetBindFromLocal(null);
         }
 
@@ -656,7 +656,7 @@ namespace BribeZa {
             Log.TraceInfo("");
             WaiterBindManager.SetBindFromLocal(null);
             mKitchensFree.Clear();
-            mSetForCHeckingBinding.Clear();
+            mSetForCheckingBinding.Clear();
         }
 
         public void OnUserChanged(Resto.Front.Api.Data.Common.EntityChangedEventArgs<IUser> newUser)
@@ -705,7 +705,7 @@ namespace BribeZa {
 
                     Log.TraceInfo(" mUsedOrder = " + mUsedOrder.ToString()
                         + " prevOrderNumber = " + prevOrderNumber.ToString()
-                        + " mSetForCHeckingBinding.Contains(order.Entity.Number) = " + mSetForCHeckingBinding.Contains(order.Entity.Number));
+                        + " mSetForCheckingBinding.Contains(order.Entity.Number) = " + mSetForCheckingBinding.Contains(order.Entity.Number));
                     PrintBillOrder(order.Entity);
                     if (order.Entity.Status.ToString() == "Bill")
                     {
@@ -715,14 +715,14 @@ namespace BribeZa {
                                 && order.Entity.Waiter.Name == WaiterBindManager.GetLocalBind().Item1
                                 && mUsedOrder == -1
                                 && prevOrderNumber != order.Entity.Number
-                                && !mSetForCHeckingBinding.Contains(order.Entity.Number))
+                                && !mSetForCheckingBinding.Contains(order.Entity.Number))
                             {
                                 if (order.Entity.OrderType.OrderServiceType.ToString() == "Common")
                                 {
                                     mUsedOrder = order.Entity.Number;
                                     mLogIn.StartControlActivateCosterAfterBillOrder();
                                     mActivateNotifier.ActivateControlActivateCoster();
-                                    mSetForCHeckingBinding.Add(order.Entity.Number);
+                                    mSetForCheckingBinding.Add(order.Entity.Number);
                                     Log.TraceInfo(String.Format(" + СформированКассовыйЗаказ, ЗАКАЗ: {0}", order.Entity.Number));
                                     Log.ActionsLog(" | " +
                                         DateTime.Now.ToString() +

@@ -163,11 +163,11 @@ namespace BribeZa
         public static void ActionsLog(string message, string actionType = "", string logName = "")
         {
             logName = Translit(logName.Replace(" ", ""));
-            var needsLot = false;
+            var needsLog = false;
             foreach (var actionType_ in actionTypes_)
                 if (actionType.Contains(actionType_))
                 {
-                    needsLot = true;
+                    needsLog = true;
                     break;
                 }
             string logDir = Environment.GetEnvironmentVariable("APPDATA") + "\\iiko\\CashServer\\Logs\\";
@@ -180,7 +180,7 @@ namespace BribeZa
             }
             string fileName = logDir + $"{ACTIONSLOG_NAME_PRE}_{logName}.log";
             Log.TraceInfo($" + WRITE LOG : {fileName}");
-            if (needsLot)
+            if (needsLog)
             {
                 try
                 {

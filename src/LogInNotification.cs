@@ -19,10 +19,10 @@ namespace BribeZa
 
         public LogInNotification()
         {
-            DoWork += new DoWorkEventHandler(backgroundWorker2_DoWork);
+            DoWork += new DoWorkEventHandler(Work);
         }
 
-        private void backgroundWorker2_DoWork(object sender, DoWorkEventArgs e)
+        private void Work(object sender, DoWorkEventArgs e)
         {
             needToLogTimer = new System.Timers.Timer(5000);
             needToLogTimer.Elapsed += OnTimedEventNeedToLog;
@@ -106,9 +106,9 @@ namespace BribeZa
             DeactivateControlActivateCosterAfterBillOrder();
             Front.mActivateNotifier.DeactivateControlActivateCoster();
             current_number_of_attempts = 0;
-            if (Front.mSetForCHeckingBinding.Contains(Front.mUsedOrder))
+            if (Front.mSetForCheckingBinding.Contains(Front.mUsedOrder))
             {
-                Front.mSetForCHeckingBinding.Remove(Front.mUsedOrder);
+                Front.mSetForCheckingBinding.Remove(Front.mUsedOrder);
             }
         }
 
@@ -140,9 +140,9 @@ namespace BribeZa
                 case 3:
                     FrontNotifications.Error("Заказ " + Front.mUsedOrder.ToString() + " не был привязан к костерам после 3-х попыток");
                     Front.prevOrderNumber = Front.mUsedOrder;
-                    if (Front.mSetForCHeckingBinding.Contains(Front.mUsedOrder))
+                    if (Front.mSetForCheckingBinding.Contains(Front.mUsedOrder))
                     {
-                        Front.mSetForCHeckingBinding.Remove(Front.mUsedOrder);
+                        Front.mSetForCheckingBinding.Remove(Front.mUsedOrder);
                     }
                     needToCosterTimer3.Stop();
                     DeactivateControlActivateCosterAfterBillOrder();

@@ -78,8 +78,8 @@ namespace BribeZa
                 dict["RES"] = 7;
                 string query = mSerializer.Serialize(dict);
                 int resIndex = query.IndexOf("RES");
-                int qouteIndex = resIndex + 5;
-                string cutted_query = query.Substring(0, qouteIndex);
+                int quoteIndex = resIndex + 5;
+                string cutted_query = query.Substring(0, quoteIndex);
                 cutted_query += mSerializer.Serialize(msg.RES);
                 return cutted_query + "}";
             }

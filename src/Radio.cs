@@ -33,7 +33,7 @@ namespace BribeZa
         {
             CosterOn = 32,
             CosterRecvConfirm = 31,
-            ConsterOff = 33,
+            CosterOff = 33,
             WlaPing = 26,
             CosterNumberSending = 34,
             CosterCall = 1,

@@ -14,8 +14,8 @@ namespace BribeZa
             Log.TraceInfo($"ОтправляетсяВызовКостер, ТИП: {(int)Radio.MsgSendCode.CosterCall}, КОСТЕР: {data["DST_AD"]}", 110);
             Radio.Send(Radio.MsgType.CosterCall, data);
             mDataMutex.WaitOne();
-            long cm = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
-            mAlertCosters.Add(new Notifier.AlertItem(addr, cm, 1));
+            long now = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
+            mAlertCosters.Add(new Notifier.AlertItem(addr, now, 1));
             mDataMutex.ReleaseMutex();
         }
 
@@ -56,16 +56,16 @@ namespace BribeZa
                     mDataMutex.WaitOne();
                     try
                     {
-                        long cm = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
+                        long now = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
                         foreach (var item in mAlertCosters)
                         {
-                            if (cm - item.lastAlert >= Settings.sGlobalSettings.coster_answer_waiting)
+                            if (now - item.lastAlert >= Settings.sGlobalSettings.coster_answer_waiting)
                             {
                                 Dictionary<string, string> data = new Dictionary<string, string>();
                                 data["DST_AD"] = item.addr.ToString();
                                 Log.TraceInfo($"ПовторОтправляетсяВызовКостер, ТИП: {(int)Radio.MsgSendCode.CosterCall}, КОСТЕР: {data["DST_AD"]}, ПОПЫТКА: {item.countRetrains}", 111);
                                 Radio.Send(Radio.MsgType.CosterCall, data);
-                                item.lastAlert = cm;
+                                item.lastAlert = now;
                                 item.countRetrains++;
                             }
                         }
@@ -73,7 +73,7 @@ namespace BribeZa
                         {
                             if (item.countRetrains > Settings.sGlobalSettings.coster_alert_retrains)
                             {
-                                NotDlivered(item.addr);
+                                NotDelivered(item.addr);
                             }
                         }
                         mAlertCosters.RemoveAll(item => item.countRetrains > Settings.sGlobalSettings.coster_alert_retrains);

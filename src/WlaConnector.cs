@@ -19,7 +19,7 @@ namespace BribeZa
         private static bool notifyDisconnect = true;
         private TcpClient client;
         private NetworkStream mStream;
-        private Queue<byte[]> sendingQueu = new Queue<byte[]>();
+        private Queue<byte[]> sendingQueue = new Queue<byte[]>();
         private Mutex mutexQueue = new Mutex();
         private static bool isConnected = false;
         private long mLastSendTimestamp = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
@@ -30,9 +30,9 @@ namespace BribeZa
 
         public WlaConnector()
         {
-            DoWork += new DoWorkEventHandler(backgroundWorker1_DoWork);
-            ProgressChanged += new ProgressChangedEventHandler(backgroundWorker1_ProgressChanged);
-            RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker1_Completed);
+            DoWork += new DoWorkEventHandler(Work);
+            ProgressChanged += new ProgressChangedEventHandler(WorkProgressChanged);
+            RunWorkerCompleted += new RunWorkerCompletedEventHandler(Completed);
             MAX_IGNORED_PING = Settings.WLA_TIMEOUT / Settings.WLA_MAX_PING_INTERVAL + 1;
         }
 
@@ -46,7 +46,7 @@ namespace BribeZa
         public void addToQueue(byte[] msg)
         {
             mutexQueue.WaitOne();
-            sendingQueu.Enqueue(msg);
+            sendingQueue.Enqueue(msg);
             mutexQueue.ReleaseMutex();
         }
 
@@ -94,7 +94,7 @@ namespace BribeZa
             Radio.Send(Radio.MsgType.WlaTimeoutSetting, additionalData);
         }
 
-        private void backgroundWorker1_DoWork(object sender,
+        private void Work(object sender,
                 DoWorkEventArgs e)
         {
             if (client == null)
@@ -206,17 +206,17 @@ namespace BribeZa
         private void WriteStream()
         {
             long timeNow = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
-            if (sendingQueu.Count > 0)
+            if (sendingQueue.Count > 0)
             {
                 mLastSendTimestamp = timeNow;
                 try
                 {
                     mutexQueue.WaitOne();
-                    byte[] msg = sendingQueu.Peek();
+                    byte[] msg = sendingQueue.Peek();
                     mutexQueue.ReleaseMutex();
                     mStream.Write(msg, 0, msg.Length);
                     mutexQueue.WaitOne();
-                    sendingQueu.Dequeue();
+                    sendingQueue.Dequeue();
                     mutexQueue.ReleaseMutex();
                     StringBuilder response = new StringBuilder();
                     response.Append(System.Text.Encoding.UTF8.GetString(msg));
@@ -229,13 +229,13 @@ namespace BribeZa
             }
         }
 
-        private void backgroundWorker1_ProgressChanged(object sender,
+        private void WorkProgressChanged(object sender,
             ProgressChangedEventArgs e)
         {
             string msg = (string)e.UserState;
         }
 
-        private void backgroundWorker1_Completed(object sender,
+        private void Completed(object sender,
             RunWorkerCompletedEventArgs e)
         {
             Log.TraceInfo(" + МодульБпа остановка");

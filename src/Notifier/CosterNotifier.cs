@@ -41,11 +41,11 @@ namespace Notifier
             isActive = false;
         }
 
-        public bool HashNotified() {
+        public bool HasNotified() {
             return mAlertCosters.Count != 0;
         }
 
-        public void NotDlivered(int destId)
+        public void NotDelivered(int destId)
         {
             NotificationNotDelivered.Invoke(destId);
         }

@@ -171,7 +171,7 @@ namespace BribeZaCoster.Tests
         public void RadioSendFillsEachCommandAndWrapsCounters()
         {
             var connector = new WlaConnector();
-            var queue = (Queue<byte[]>)typeof(WlaConnector).GetField("sendingQueu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connector);
+            var queue = (Queue<byte[]>)typeof(WlaConnector).GetField("sendingQueue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connector);
             Radio.init(connector, new WlaRepeater());
             Func<Message> next = () => { byte[] f = queue.Dequeue(); return Message.fromJson(Encoding.UTF8.GetString(f, 4, f.Length - 6)); };
             var coster = new Dictionary<string, string> { ["DST_AD"] = "7" };
