@@ -71,7 +71,7 @@ namespace BribeZa
                 if (mAlertCosters.Count == 0 || mSendedMsgIds.Count == 0)
                     return;
 
-                if (31 == msg.MSG && sort && mSendedMsgIds.Contains(msg.MID))
+                if ((int)Radio.MsgRecvCode.CosterRecvConfirm == msg.MSG && sort && mSendedMsgIds.Contains(msg.MID))
                 {
                     sort = false;
 

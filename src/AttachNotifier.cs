@@ -62,7 +62,7 @@ namespace BribeZa
                 if (mAlertCosters.Count == 0)
                     return;
 
-                if (34 == msg.ACK_MSG && 31 == msg.MSG && msg.SRC_AD == mCurrentAttachingId)
+                if ((int)Radio.MsgRecvCode.CosterNumberSending == msg.ACK_MSG && (int)Radio.MsgRecvCode.CosterRecvConfirm == msg.MSG && msg.SRC_AD == mCurrentAttachingId)
                 {
                     mCurrentAttachingId = -1;
 

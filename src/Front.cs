@@ -434,21 +434,21 @@ namespace BribeZa {
         {
             try
             {
-                if (msg.MSG == 16)
+                if (msg.MSG == (int)Radio.MsgRecvCode.WlaDevInfo)
                 {
                     String trans_str = msg.WLA_TRANSP_MODE > 0 ? "ON" : "OFF";
                     Log.TraceInfo(String.Format("БПАИнформация, ТИП: {0}, ДЕВАЙС: {1}, ПРОШИВКА: {2},  БИНАРНЫЙ_ПРОТОКОЛ: {3}", msg.MSG, msg.DEV_TYPE, msg.DEV_VER, trans_str));
                     return;
                 }
 
-                if (msg.MSG == 70)
+                if (msg.MSG == (int)Radio.MsgRecvCode.WlaChannel)
                 {
                     Log.TraceInfo(String.Format("БПАКанал, ТИП: {0}, КАНАЛ: {1}", msg.MSG, msg.CH));
                     return;
                 }
 
 
-                if (msg.MSG == 51 || msg.MSG == 26 || msg.RES == "OK") // noice
+                if (msg.MSG == (int)Radio.MsgSendCode.WlaTimeoutSetting || msg.MSG == (int)Radio.MsgRecvCode.WlaPing || msg.RES == "OK") // noise
                 {
                     return;
                 }
@@ -472,7 +472,7 @@ namespace BribeZa {
 
                 switch (msg.MSG)
                 {
-                    case 32:
+                    case (int)Radio.MsgRecvCode.CosterOn:
                         Log.TraceInfo(String.Format(" + ПринятПакетСнятКостер, ТИП: {0}, КОСТЕР: {1}, ЗАРЯДКА: {2}", msg.MSG, msg.SRC_AD, chargerNum));
                         Log.ActionsLog(" | " +
                             DateTime.Now.ToString() +
@@ -482,7 +482,7 @@ namespace BribeZa {
                         mActivateNotifier.ResetCosters();
                         mActivateNotifier.NotifyCoster(msg.SRC_AD);
                         break;
-                    case 33:
+                    case (int)Radio.MsgRecvCode.CosterOff:
                         Log.TraceInfo(String.Format(" + ПринятПакетПовешенКостер, ТИП: {0}, КОСТЕР:  {1}, ЗАРЯДКА: {2}", msg.MSG, msg.SRC_AD, chargerNum));
                         Log.ActionsLog(" | " +
                             DateTime.Now.ToString() +

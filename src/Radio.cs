@@ -147,7 +147,7 @@ namespace BribeZa
                 Log.TraceInfo($"ПомещаетсяВОчередьБпа, ТИП: {msg.MSG}"
                     + (msg.ACK_MSG > 0 ? $"/ПОДТИП: {msg.ACK_MSG}" : "") + $", КОСТЕР: {msg.DST_AD}");
                 sWorker.addToQueue(PacketParser.createPacket(msg));
-                if (msg.MSG == 1)
+                if (msg.MSG == (int)MsgSendCode.CosterCall)
                 {
                     Log.TraceInfo($"ПомещаетсяВОчередьБпа, ТИП: {msg.MSG}"
                         + (msg.ACK_MSG > 0 ? $"/ПОДТИП: {msg.ACK_MSG}" : "") + $", КОСТЕР: {msg.DST_AD}");
@@ -159,7 +159,7 @@ namespace BribeZa
                 Log.TraceInfo($"ПомещаетсяВОчередьВедомого, ТИП: {msg.MSG}"
                     + (msg.ACK_MSG > 0 ? $"/ПОДТИП: {msg.ACK_MSG}" : "") + $", КОСТЕР: {msg.DST_AD}");
                 sRepeater.SendToRepeater(msg);
-                if (msg.MSG == 1)
+                if (msg.MSG == (int)MsgSendCode.CosterCall)
                 {
                     Log.TraceInfo($"ПомещаетсяВОчередьВедомого, ТИП: {msg.MSG}"
                         + (msg.ACK_MSG > 0 ? $"/ПОДТИП: {msg.ACK_MSG}" : "") + $", КОСТЕР: {msg.DST_AD}");

@@ -27,7 +27,7 @@ namespace BribeZa
             //При настройке на один радиоканал:
             if (Settings.sGlobalSettings.radio_group != msg.R_GRP || Settings.sGlobalSettings.charger_number != CHR_N) return;
             mDataMutex.WaitOne();
-            if (1 == msg.ACK_MSG && (int)Radio.MsgSendCode.CosterActivate == msg.MSG && mAlertCosters.Find(item => item.addr == msg.SRC_AD) != null) 
+            if ((int)Radio.MsgRecvCode.CosterCall == msg.ACK_MSG && (int)Radio.MsgSendCode.CosterActivate == msg.MSG && mAlertCosters.Find(item => item.addr == msg.SRC_AD) != null) 
             {
                 Log.log("Костер " + msg.SRC_AD + " получил оповещение о готовности заказа", "info");
                 mAlertCosters.RemoveAll(item => item.addr == msg.SRC_AD);

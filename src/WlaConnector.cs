@@ -183,7 +183,7 @@ namespace BribeZa
                         Log.TraceInfo("message = " + Message.toJson(message));
                         if (message != null)
                         {
-                            if (message.MSG == 26)
+                            if (message.MSG == (int)Radio.MsgRecvCode.WlaPing)
                             {
                                 counterIgnoredPing = 0;
                             }

@@ -81,7 +81,7 @@ namespace ObnoZa
                             Message pingMsg = new Message();
                             pingMsg.REQ = 0;
                             pingMsg.MID = 1;
-                            pingMsg.MSG = 26;
+                            pingMsg.MSG = (int)Radio.MsgSendCode.Ping;
                             mQueueMutex.WaitOne();
                             mSendQueue.Enqueue(pingMsg);
                             mQueueMutex.ReleaseMutex();
