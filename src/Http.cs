@@ -24,7 +24,6 @@ namespace BribeZa
         {
             readHtml();
 
-            Http http = new Http();
             Thread httpThread = new Thread(new ThreadStart(StartServer));
             httpThread.Start();
         }
@@ -51,14 +50,11 @@ namespace BribeZa
 
         private static void StartServer()
         {
-            string prefix = "/";
             server = new HttpListener();
             if (!HttpListener.IsSupported)
             {
                 return;
             }
-            if (prefix == null || prefix.Length == 0)
-                throw new ArgumentException("prefix");
 
             server.Prefixes.Add("http://" + LOG_IP + ":" + LOG_PORT + "/");
             server.Start();

@@ -22,7 +22,7 @@ namespace BribeZa
         }
         public static bool checkCRC(byte[] packet)
         {
-            ushort crc = computeCRC(packet.ToArray(), 0, packet.Length - 3);
+            ushort crc = computeCRC(packet, 0, packet.Length - 3);
             byte src1 = packet[packet.Length-1];
             byte src0 = packet[packet.Length - 2];
             ushort source_src = BitConverter.ToUInt16(new byte[] { src0, src1 }, 0);
@@ -32,13 +32,12 @@ namespace BribeZa
         public static List<string> SplitPackets(string raw)
         {
             List<string> dataList = new List<string>();
-            string src = raw;
             try
             {
                 int indOfCLB = raw.IndexOf('}');
                 if (indOfCLB < 0 || raw.Length - indOfCLB <= 2)
                 {
-                    dataList.Add(raw); ;
+                    dataList.Add(raw);
                     return dataList;
                 }
                 do

@@ -160,7 +160,6 @@ namespace BribeZa
                     mLastReceiveTimestamp = new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds();
 
                     byte[] resp = new byte[256];
-                    StringBuilder response = new StringBuilder();
                     List<byte> data = new List<byte>();
                     int bytes = 0;
 
@@ -171,8 +170,7 @@ namespace BribeZa
                             data.Add(resp[i]);
                     }
 
-                    response.Append(Encoding.UTF8.GetString(data.ToArray()));
-                    string respString = response.ToString();
+                    string respString = Encoding.UTF8.GetString(data.ToArray());
 
                     Log.TraceInfo(" + ПринятоОтБпа " + respString);
 
@@ -218,9 +216,7 @@ namespace BribeZa
                     mutexQueue.WaitOne();
                     sendingQueue.Dequeue();
                     mutexQueue.ReleaseMutex();
-                    StringBuilder response = new StringBuilder();
-                    response.Append(System.Text.Encoding.UTF8.GetString(msg));
-                    Log.TraceInfo("ОтправляетсяНаБпа " + response.ToString());
+                    Log.TraceInfo("ОтправляетсяНаБпа " + Encoding.UTF8.GetString(msg));
                 }
                 catch (Exception ex)
                 {
@@ -232,7 +228,6 @@ namespace BribeZa
         private void WorkProgressChanged(object sender,
             ProgressChangedEventArgs e)
         {
-            string msg = (string)e.UserState;
         }
 
         private void Completed(object sender,
